@@ -415,13 +415,14 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
             key = BitConverter.ToUInt16( data, 4 );
             if( ( data[0] == 5 ) && ( 8 == data_msg_lenght ) ) 
             {
-                // send records any payload that starts with 0x0A 0x06 under key 0x20A, so an
-                // acknowledgement carrying id 0x61A is also accepted while 0x20A is pending.
-                if( map.ContainsKey( key ) || ( key == 0x61A && map.ContainsKey( 0x20A ) ) )
+                // send records any payload that starts with 0x0A 0x06 (FES_RX) under key 0x20A, so
+                // an acknowledgement carrying 0A 06, key 0x60A, is also accepted while 0x20A is
+                // pending, and ends that request.
+                if( map.ContainsKey( key ) || ( key == 0x60A && map.ContainsKey( 0x20A ) ) )
                 {
                     if( isACKorNACK( data, 0, data[4], data[5] ) )
                     {
-                        removeKey( key );
+                        removeKey( map.ContainsKey( key ) ? key : (ushort)0x20A );
                         return true;
                     }
                 }
@@ -523,7 +524,7 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
                 key = BitConverter.ToUInt16( buffer, i + 4 );
                 if( ( buffer[i] == 5 ) )
                 {
-                    if( map.ContainsKey( key ) || ( key == 0x61A && map.ContainsKey( 0x20A ) ) )
+                    if( map.ContainsKey( key ) || ( key == 0x60A && map.ContainsKey( 0x20A ) ) )
                     {
                         // An ACK or NACK needs all 8 bytes present before its checksum can be
                         // read.
@@ -533,7 +534,7 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
                             {
                                 offset = i;
                                 msg_lenght = 8;
-                                removeKey( key );
+                                removeKey( map.ContainsKey( key ) ? key : (ushort)0x20A );
                                 return true;
                             }
                         }
@@ -975,7 +976,8 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
             {
                 case "FES_STATUS":
                 case "FES_STATUS_REPLY":
-                    fireOnFileCommandReceive( new BTCommandArgs( BTCommand.GetCommunicationStatus, BTCommandStatus.Ack, null, null, new CommunicationStatus( response ) ) );
+                    // A NACK (unknown key) carries no status.
+                    fireOnFileCommandReceive( new BTCommandArgs( BTCommand.GetCommunicationStatus, response.NAck ? BTCommandStatus.NAck : BTCommandStatus.Ack, null, null, response.NAck ? null : new CommunicationStatus( response ) ) );
                     break;
             }
         }
@@ -1349,7 +1351,7 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
                 lastError = "Subject is too long. Maximum length of string is 36 characters.";
                 return false;
             }
-            if( !File.Exists( filePath + "\\" + fileName ) )
+            if( !File.Exists( Path.Combine( filePath, fileName ) ) )
             {
                 lastError = "File doesn't exists.";
                 return false;
@@ -1358,7 +1360,7 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
 
             // The stream stays open for the whole upload and is closed by the upload handlers or
             // on error.
-            file = File.OpenRead( filePath + "\\" + fileName );
+            file = File.OpenRead( Path.Combine( filePath, fileName ) );
 
             TLinkMessage tlink = TLinkMessage.generateTLinkMessage( "FES_FILE", null );
             // The length field is 16 bits, so the file length is cast to ushort.
@@ -1390,14 +1392,14 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
                 lastError = "Subject is too long. Maximum length of string is 36 characters.";
                 return false;
             }
-            if( !File.Exists( filePath + "\\" + fileName ) )
+            if( !File.Exists( Path.Combine( filePath, fileName ) ) )
             {
                 lastError = "File doesn't exists.";
                 return false;
             }
 
 
-            byte[] uncompressedFile = File.ReadAllBytes( filePath + "\\" + fileName );
+            byte[] uncompressedFile = File.ReadAllBytes( Path.Combine( filePath, fileName ) );
             // The whole file is compressed in memory, and the upload then reads from the
             // compressed copy.
             byte[] compressedFile = CompressionLibrary.CompressionUtil.CompressLZMA( uncompressedFile );
@@ -1428,7 +1430,7 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
             this.filePath = filePath;
             // The stream is created before the request is sent, so a failed or timed-out download
             // leaves a partial file behind.
-            file = File.Create( filePath + "\\" + fileName, fileSize );
+            file = File.Create( Path.Combine( filePath, fileName ), fileSize );
             this.fileSize = fileSize;
             // The ulong key is stored in reversed byte order, which is the order used on the wire
             // and compared against incoming packets.
@@ -1467,7 +1469,7 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
             btCommand = BTCommand.Download;
             decompressFile = true;
             this.filePath = filePath;
-            file = File.Create( filePath + "\\" + fileName );
+            file = File.Create( Path.Combine( filePath, fileName ) );
 
             this.fileSize = fileSize;
             Array.Copy( BitConverter.GetBytes( ukey ), 0, key, 0, 8 );

@@ -2,14 +2,6 @@
 
 using System;
 using System.Runtime.InteropServices;
-using System.Security.Permissions;
-using BTLibrary;
-using BTLibrary.Events;
-using BTLibrary.Utils;
-using NLog;
-using NLog.Config;
-using NLog.Targets;
-using TLink;
 
 #endregion
 

@@ -516,7 +516,7 @@ namespace eVMSLibrary
             {
                 // The third argument is passed as -1 and the link type is a COM port. Exceptions
                 // from opening are logged, not thrown, so callers must check Connected afterwards.
-                _renleTro = new TrakerCOM(comportNumber, comportBaudRate, -1, PortEngine.ConnectionType.CONNECT_COMPORT);
+                _renleTro = new TrakerCOM(comportNumber, comportBaudRate, -1, PortEngine.ConnectionType.COM);
 
                 // The handlers are delegates stored in fields in the constructor, so the same
                 // instances are registered on every reconnect.
@@ -731,7 +731,7 @@ namespace eVMSLibrary
                         // The file is compressed next to the original under an upper-cased name
                         // with .XML replaced by .DAT. For example, report.xml becomes REPORT.DAT,
                         // and that name is what gets uploaded.
-                        Compress(filePath + "\\" + fileName, filePath + "\\" + fileName.ToUpper().Replace(".XML", ".DAT"));
+                        Compress(Path.Combine(filePath, fileName), Path.Combine(filePath, fileName.ToUpper().Replace(".XML", ".DAT")));
                         fileName = fileName.ToUpper().Replace(".XML", ".DAT");
                     }
 
@@ -1145,10 +1145,10 @@ namespace eVMSLibrary
                                 var isLzmaCompressed = fileName.ToUpper().Contains(".LZMA");
                                 var outFileName = fileName.ToUpper().Replace(".DAT", ".XML").Replace(".LZMA", "");
                                 this.Log(string.Format("Decompressing downloaded file {0} to {1}", fileName, outFileName), false);
-                                Decompress(filePath + "\\" + fileName, filePath + "\\" + outFileName, isLzmaCompressed);
+                                Decompress(Path.Combine(filePath, fileName), Path.Combine(filePath, outFileName), isLzmaCompressed);
                                 fileName = outFileName;
                             }
-                            result += string.Format("{0}\\{1}|", filePath, fileName);
+                            result += Path.Combine(filePath, fileName) + "|";
                             // The inbox entry is deleted only after a successful download, so a
                             // failed one is retried on the next call.
                             Delete(key, DirectoryType.INBOX);

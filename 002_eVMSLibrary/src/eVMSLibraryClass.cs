@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Sydalix.Util.TrakerLibrary.BTLibrary;
 
-using Sydalix.Util.TrakerLibrary.BTLibrary.PortEngine;
+using static Sydalix.Util.TrakerLibrary.BTLibrary.PortEngine;
 
 using Sydalix.Util.TrakerLibrary.TLink;
 using NLog;
@@ -284,7 +284,7 @@ namespace eVMSLibrary
                 {
                     // The connection is held in a static field and shared by every instance of
                     // this class.
-                    RenleTro = new TrakerCOM(_ComportNumber, _ComportBaudRate, -1, ConnectionType.DEVELOP);
+                    RenleTro = new TrakerCOM(_ComportNumber, _ComportBaudRate, -1, ConnectionType.COM);
 
                     // The handlers are registered only when a new connection is created, so
                     // reopening with the same settings does not register them twice.
@@ -381,7 +381,7 @@ namespace eVMSLibrary
                         // without ".XML" is unchanged apart from case, so Compress would overwrite
                         // its own input.
                         WriteMessage(String.Format("Compressing file {0} to {1}", fileName, fileName.ToUpper().Replace(".XML", ".DAT")));
-                        Compress(filePath + "\\" + fileName, filePath + "\\" + fileName.ToUpper().Replace(".XML", ".DAT"));
+                        Compress(Path.Combine(filePath, fileName), Path.Combine(filePath, fileName.ToUpper().Replace(".XML", ".DAT")));
                         fileName = fileName.ToUpper().Replace(".XML", ".DAT");
                     }
 
@@ -764,14 +764,14 @@ namespace eVMSLibrary
                                     WriteMessage(String.Format("Decompressing downloaded file {0} to {1}", fileName, outputFilePath));
                                     // The downloaded ".DAT" file is kept alongside the
                                     // decompressed XML. Only the XML path is returned.
-                                    Decompress(filePath + "\\" + fileName, filePath + "\\" + outputFilePath, isLzmaCompressed);
+                                    Decompress(Path.Combine(filePath, fileName), Path.Combine(filePath, outputFilePath), isLzmaCompressed);
 
                                     fileName = outputFilePath;
                                 }
                                 // Each path ends with '|', so a non-empty result always has a
                                 // trailing separator. An empty string means nothing was
                                 // downloaded, and null means an exception occurred.
-                                Message += String.Format("{0}\\{1}|", filePath, fileName);
+                                Message += Path.Combine(filePath, fileName) + "|";
 
                                 // The inbox copy is removed only after a successful download. A
                                 // failed download is retried on the next call unless the age rule
