@@ -280,7 +280,7 @@ namespace eVMSLibrary
                         else
                             _frwVersion = string.Empty;
                         _waitingForFirmwareVersion = false;
-                        _waitingForResponse = false;
+                        WaitingForResponse = false;
                         break;
 
                     default:
