@@ -83,9 +83,8 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
         private string filePath = "";
 
         /// <summary>
-        /// Collects results across chained find requests. The same instance is passed to
-        /// OnBTCommandReceive and cleared once the handler returns, so a handler that keeps the
-        /// list must copy it.
+        /// Collects results across chained find requests. It is cleared once OnBTCommandReceive
+        /// returns, so BTCommandArgs keeps a copy.
         /// </summary>
         private List<FindFileResponse> listFindAll = new List<FindFileResponse>();
 
