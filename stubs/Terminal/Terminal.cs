@@ -260,12 +260,13 @@ namespace TerminalStandIn
                 case "FES_TX":
                     {
                         Entry entry = find( (ulong)request.getDataFromMessage( new string[] { "U8" } )[0], OUTBOX );
-                        if( entry != null && entry.data.Count == entry.size )
+                        bool complete = entry != null && entry.data.Count == entry.size;
+                        if( complete )
                         {
                             entry.transmitStart = DateTime.Now;
                             entry.attrib = 2;
                         }
-                        acknowledge( request, entry != null && entry.data.Count == entry.size );
+                        acknowledge( request, complete );
                     }
                     break;
 
