@@ -31,6 +31,8 @@ if [ ! -f ca.crt ]; then
 fi
 cp ca.crt /usr/local/share/ca-certificates/ecatch-test-ca.crt
 update-ca-certificates >/dev/null
+# The hook syncs Mono only when the file set changes, not when a new CA replaces an old one.
+cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
 # Replace any client certificate left by an earlier run, then add this one with its key.
 for hash in $(certmgr -list -c -m My 2>/dev/null | awk '/Subject Name:.*ClientByECatchCertificateCA/ { f = 1 } f && /Unique Hash:/ { print $3; f = 0 }'); do
   certmgr -del -c -m My "$hash" >/dev/null
