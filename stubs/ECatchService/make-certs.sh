@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Certificates for the e-catch service stand-in (run as root; safe to run twice):
 # a test CA, the server certificate for localhost, and the client certificate
-# CN=ClientByECatchCertificateCA; trusts the CA (update-ca-certificates, which Debian's Mono
-# picks up) and puts the client certificate with its key into Mono's machine My store.
+# CN=ClientByECatchCertificateCA; trusts the CA (update-ca-certificates, and cert-sync for Mono)
+# and puts the client certificate with its key into Mono's machine My store.
 set -euo pipefail
 dir="${1:-$(cd "$(dirname "$0")" && pwd)/certs}"
 mkdir -p "$dir"
