@@ -12,11 +12,10 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
     {
         public enum ConnectionType { COM, CAN };
         /// <summary>
-        /// This field is static, so it is shared by every PortEngine; constructing or reopening one
-        /// instance switches the connection type that close, isOpen, send and the CAN read loop see
-        /// in all of them.
+        /// The connection type of this PortEngine; close, isOpen, send and the CAN read loop follow
+        /// it.
         /// </summary>
-        private static ConnectionType currentConnection = ConnectionType.COM;
+        private ConnectionType currentConnection = ConnectionType.COM;
         public delegate void OnReceiveRebootReponse( FrwVersion vr );
         public event TrakerCOM.OnReceive OnReceive;
         public event TrakerCOM.OnBTCommandReceive OnBTCommandReceive;
@@ -90,8 +89,8 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
 
         public ConnectionType CurrentConnection
         {
-            get { return PortEngine.currentConnection; }
-            set { PortEngine.currentConnection = value; }
+            get { return currentConnection; }
+            set { currentConnection = value; }
         }
 
         Timer CANtimer;
@@ -199,7 +198,7 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
         }
 
         /// <summary>
-        /// Runs for as long as the shared connection type stays CAN. Every frame that arrives
+        /// Runs for as long as this engine's connection type stays CAN. Every frame that arrives
         /// restarts a 60 ms one-shot timer and appends to data. A message is processed only once no
         /// further frame has arrived for 60 ms, which lets a reply split across several CAN frames
         /// be joined first.
@@ -600,8 +599,7 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
         }
 
         /// <summary>
-        /// This always reports the failure as an Upload error and raises the event without a null
-        /// check.
+        /// This always reports the failure as an Upload error.
         /// </summary>
         private void finishCommandWithError( string error )
         {
@@ -609,7 +607,8 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
             btCommand = BTCommand.None;
             lastError = error;
             BTCommandArgs tlinkArgs = new BTCommandArgs( BTCommand.Upload, BTCommandStatus.Error, null, null, null );
-            this.OnBTCommandReceive( tlinkArgs );
+            if( this.OnBTCommandReceive != null )
+                this.OnBTCommandReceive( tlinkArgs );
         }
 
         private void processUpload( TLinkMessage response )
@@ -674,22 +673,19 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
                             // The last packet has been acknowledged. The reported key is turned
                             // back into a ulong by reversing the bytes, then reversing them again
                             // so the stored wire order stays intact.
+                            // fireOnFileCommandReceive closes the stream before the handler runs, so
+                            // a handler that starts the next transfer keeps its new stream.
                             if( file.Position == file.Length )
                             {
-                                btCommand = BTCommand.None;
-                                if( this.OnBTCommandReceive != null )
-                                {
-                                    BTCommandArgs tlinkArgs = new BTCommandArgs( BTCommand.Upload, BTCommandStatus.Successful, null, null, null );
-                                    tlinkArgs.listFindAll = new List<FindFileResponse>();
-                                    FindFileResponse findFileResponse = new FindFileResponse();
-                                    findFileResponse.fileSize = (ushort)file.Length;
-                                    Array.Reverse( key );
-                                    findFileResponse.key = BitConverter.ToUInt64( key, 0 );
-                                    Array.Reverse( key );
-                                    tlinkArgs.listFindAll.Add( findFileResponse );
-                                    this.OnBTCommandReceive( tlinkArgs );
-                                }
-                                file.Close();
+                                BTCommandArgs tlinkArgs = new BTCommandArgs( BTCommand.Upload, BTCommandStatus.Successful, null, null, null );
+                                tlinkArgs.listFindAll = new List<FindFileResponse>();
+                                FindFileResponse findFileResponse = new FindFileResponse();
+                                findFileResponse.fileSize = (ushort)file.Length;
+                                Array.Reverse( key );
+                                findFileResponse.key = BitConverter.ToUInt64( key, 0 );
+                                Array.Reverse( key );
+                                tlinkArgs.listFindAll.Add( findFileResponse );
+                                fireOnFileCommandReceive( tlinkArgs );
                             }
                             else
                             {
@@ -1355,6 +1351,11 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
                 lastError = "File doesn't exists.";
                 return false;
             }
+            if( new FileInfo( Path.Combine( filePath, fileName ) ).Length > ushort.MaxValue )
+            {
+                lastError = "File is too big. Maximum size is 65535 bytes.";
+                return false;
+            }
 
 
             // The stream stays open for the whole upload and is closed by the upload handlers or
@@ -1398,10 +1399,24 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
             }
 
 
-            byte[] uncompressedFile = File.ReadAllBytes( Path.Combine( filePath, fileName ) );
+            byte[] uncompressedFile;
+            try
+            {
+                uncompressedFile = File.ReadAllBytes( Path.Combine( filePath, fileName ) );
+            }
+            catch( Exception e )
+            {
+                lastError = e.Message;
+                return false;
+            }
             // The whole file is compressed in memory, and the upload then reads from the
             // compressed copy.
             byte[] compressedFile = CompressionLibrary.CompressionUtil.CompressLZMA( uncompressedFile );
+            if( compressedFile.Length > ushort.MaxValue )
+            {
+                lastError = "File is too big. Maximum size is 65535 bytes.";
+                return false;
+            }
 
             file = new MemoryStream( compressedFile );
             TLinkMessage tlink = TLinkMessage.generateTLinkMessage( "FES_FILE", null );
@@ -1429,7 +1444,16 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
             this.filePath = filePath;
             // The stream is created before the request is sent, so a failed or timed-out download
             // leaves a partial file behind.
-            file = File.Create( Path.Combine( filePath, fileName ), fileSize );
+            try
+            {
+                file = File.Create( Path.Combine( filePath, fileName ), fileSize );
+            }
+            catch( Exception e )
+            {
+                btCommand = BTCommand.None;
+                lastError = e.Message;
+                return false;
+            }
             this.fileSize = fileSize;
             // The ulong key is stored in reversed byte order, which is the order used on the wire
             // and compared against incoming packets.
@@ -1468,7 +1492,16 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
             btCommand = BTCommand.Download;
             decompressFile = true;
             this.filePath = filePath;
-            file = File.Create( Path.Combine( filePath, fileName ) );
+            try
+            {
+                file = File.Create( Path.Combine( filePath, fileName ) );
+            }
+            catch( Exception e )
+            {
+                btCommand = BTCommand.None;
+                lastError = e.Message;
+                return false;
+            }
 
             this.fileSize = fileSize;
             Array.Copy( BitConverter.GetBytes( ukey ), 0, key, 0, 8 );

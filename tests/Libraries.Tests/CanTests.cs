@@ -45,7 +45,7 @@ public class CanTests : IClassFixture<TerminalFixture>
         finally
         {
             engine.close();
-            // The connection type is shared by every PortEngine: hand it back to the COM ones.
+            // Back to COM, which ends the engine's CAN read loop.
             engine.CurrentConnection = PortEngine.ConnectionType.COM;
             Environment.SetEnvironmentVariable( "PCAN_SERIAL", null );
         }

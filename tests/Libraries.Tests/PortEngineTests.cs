@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
@@ -57,16 +58,46 @@ public class PortEngineTests : IClassFixture<TerminalFixture>, IDisposable
         string folder = Directory.CreateTempSubdirectory( "engine" ).FullName;
         byte[] content = Encoding.ASCII.GetBytes( new string( 'x', 700 ) + "<end/>" );
         File.WriteAllBytes( Path.Combine( folder, "big.xml" ), content );
+        File.WriteAllText( Path.Combine( folder, "next.xml" ), "<next/>" );
 
-        BTCommandArgs uploaded = run( engine, () => engine.uploadFile( "big.xml", folder, "authority@example.org", "report", 1 ) );
-        Assert.Equal( BTCommandStatus.Successful, uploaded.commandStatus );
+        // The handler of one upload may start the next one at once.
+        List<BTCommandArgs> uploads = new List<BTCommandArgs>();
+        TrakerCOM.OnBTCommandReceive startNext = args =>
+        {
+            uploads.Add( args );
+            if( uploads.Count == 1 )
+                engine.uploadFile( "next.xml", folder, "authority@example.org", "report", 1 );
+        };
+        engine.OnBTCommandReceive += startNext;
+        Assert.True( engine.uploadFile( "big.xml", folder, "authority@example.org", "report", 1 ) );
+        TerminalFixture.Until( () => uploads.Count == 2 );
+        engine.OnBTCommandReceive -= startNext;
+        Assert.All( uploads, upload => Assert.Equal( BTCommandStatus.Successful, upload.commandStatus ) );
+        BTCommandArgs uploaded = uploads[0];
         Assert.Equal( content.Length, uploaded.listFindAll[0].fileSize );
+        Assert.Equal( 7, uploads[1].listFindAll[0].fileSize );
         Assert.Equal( BTCommandStatus.Ack, run( engine, () => engine.sendFile( uploaded.listFindAll[0].key, 1, 706 ) ).commandStatus );
 
         TerminalFixture.Until( () => File.Exists( Path.Combine( terminal.Sent, "big.xml" ) ) );
         Assert.Equal( content, File.ReadAllBytes( Path.Combine( terminal.Sent, "big.xml" ) ) );
         Assert.False( engine.uploadFile( "missing.xml", folder, "a", "b", 1 ) );
         Assert.Equal( "File doesn't exists.", engine.getLastError() );
+        File.WriteAllBytes( Path.Combine( folder, "huge.xml" ), new byte[70000] );
+        Assert.False( engine.uploadFile( "huge.xml", folder, "a", "b", 1 ) );
+        Assert.Equal( "File is too big. Maximum size is 65535 bytes.", engine.getLastError() );
+
+        // A unit without room refuses the upload; with no handler subscribed it still ends.
+        string totalMemory = terminal.Terminal.Settings["TotalMemory"];
+        terminal.Terminal.Settings["TotalMemory"] = "0";
+        try
+        {
+            Assert.True( engine.uploadFile( "next.xml", folder, "a", "b", 1 ) );
+            TerminalFixture.Until( () => engine.getLastError() == "Not enough memory space in RenleTro." );
+        }
+        finally
+        {
+            terminal.Terminal.Settings["TotalMemory"] = totalMemory;
+        }
     }
 
     [Fact]
@@ -90,6 +121,18 @@ public class PortEngineTests : IClassFixture<TerminalFixture>, IDisposable
 
         Assert.Equal( BTCommandStatus.Error, run( engine, () => engine.downloadFile( 99, "NONE.XML", folder, 1, 10 ) ).commandStatus );
         Assert.Equal( "File key is wrong.", engine.getLastError() );
+    }
+
+    [Fact]
+    public void A_locked_file_refuses_the_transfer_and_leaves_the_engine_free()
+    {
+        string folder = Directory.CreateTempSubdirectory( "engine" ).FullName;
+        using( File.Open( Path.Combine( folder, "LOCKED.XML" ), FileMode.Create, FileAccess.ReadWrite, FileShare.None ) )
+        {
+            Assert.False( engine.downloadFile( 99, "LOCKED.XML", folder, 1, 10 ) );
+            Assert.False( engine.compressAndUploadFile( "LOCKED.XML", folder, "a", "b", 1 ) );
+        }
+        run( engine, () => engine.findFile( 0, 1 ) );
     }
 
     [Fact]

@@ -5,7 +5,7 @@ using System.Threading;
 using TerminalStandIn;
 using Xunit;
 
-// The libraries share static connections and PortEngine's static connection type.
+// The libraries share static connections, and the PCAN stand-in one serial line.
 [assembly: CollectionBehavior( DisableTestParallelization = true )]
 
 /// <summary>
