@@ -493,8 +493,22 @@ namespace eVMSLibrary
             {
                 _refreshStatusTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
+                // The closed link reports nothing more here. The command in flight and the queued
+                // ones end as rejected, so their callers stop waiting and the next link starts free.
+                _renleTro.removeOnBTCommandReceiveEvent(_btCommandReceive);
+                _renleTro.removeOnReceiveEvent(_btReceive);
                 _renleTro.close();
                 _renleTro = null;
+
+                Action action;
+                while (_sendQueue.TryDequeue(out action))
+                {
+                }
+                _responseStatus = BTCommandStatus.COMMAND_STATUS_REJECTED;
+                _tlinkTimeout = true;
+                _waitingForVesselStatus = _waitingForSendFile = _waitingForUpload = _waitingForFindAll = _waitingForDelete = _waitingForCommunicationStatus = _waitingForDownload = false;
+                _waitingForClear = _waitingForFind = _waitingForTrakerStatus = _waitingForInfModem = _waitingForInfStatus = _waitingForClearMemory = _waitingForSetPwd = _waitingForReset = _waitingForFirmwareVersion = false;
+                WaitingForResponse = false;
             }
         }
 
@@ -663,8 +677,8 @@ namespace eVMSLibrary
             lock (this._sendLock)
             {
                 Action action;
-                // The null check matters after Disconnect. Queued actions stay in the queue until
-                // a new connection exists.
+                // The null check matters after Disconnect. Actions queued while no connection
+                // exists stay in the queue until a new one does.
                 if (!this.WaitingForResponse && this._sendQueue.Count > 0 && this._renleTro != null && this._sendQueue.TryDequeue(out action))
                 {
                     // The flag is set before the action runs. A reply callback or a rejected send
@@ -725,7 +739,12 @@ namespace eVMSLibrary
             {
                 try
                 {
-                    if (this.UseCompression)
+                    // UploadedKey stays 0 unless both upload and send succeed, so 0 means no file
+                    // was queued on the unit.
+                    UploadedKey = 0;
+                    // Only an XML file is coded: for another name the coded copy could take the
+                    // original's own name and overwrite it.
+                    if (this.UseCompression && fileName.ToUpper().Contains(".XML"))
                     {
                         this.Log(string.Format("Compressing file {0} to {1}", fileName, fileName.ToUpper().Replace(".XML", ".DAT")));
                         // The file is compressed next to the original under an upper-cased name
@@ -737,9 +756,6 @@ namespace eVMSLibrary
 
                     this.Log(string.Format("Sending File {0}\\{1} to {2} with Subject {3}", filePath, fileName, recipient, subject));
 
-                    // UploadedKey stays 0 unless both upload and send succeed, so 0 means no file
-                    // was queued on the unit.
-                    UploadedKey = 0;
                     var uploaded = this.Upload(fileName, filePath, recipient, subject);
 
                     if (uploaded != null)
@@ -757,7 +773,7 @@ namespace eVMSLibrary
                     }
                     else
                     {
-                        this.Log("Upload rejected " + this._renleTro.getLastError());
+                        this.Log("Upload rejected " + this._renleTro?.getLastError());
                     }
                 }
                 catch (Exception exception)
@@ -790,6 +806,7 @@ namespace eVMSLibrary
                 if (!this._renleTro.sendFile(key, txProtocol, fileSize))
                 {
                     this.Log("SendFile Rejected " + this._renleTro.getLastError(), false);
+                    this._responseStatus = BTCommandStatus.COMMAND_STATUS_REJECTED;
                     this.WaitingForResponse = false;
                     this._waitingForSendFile = false;
                 }
@@ -805,7 +822,7 @@ namespace eVMSLibrary
                 return true;
             }
 
-            this.Log(string.Format("SendFile Rejected {0} {1}", this._renleTro.getLastError(), this._responseStatus), false);
+            this.Log(string.Format("SendFile Rejected {0} {1}", this._renleTro?.getLastError(), this._responseStatus), false);
 
             return false;
         }
@@ -832,6 +849,7 @@ namespace eVMSLibrary
                 if (!this._renleTro.compressAndUploadFile(fileName, filePath, recipient, subject, 1))
                 {
                     this.Log(string.Format("CompressAndUploadFile rejected {0}", this._renleTro.getLastError()), false);
+                    this._responseStatus = BTCommandStatus.COMMAND_STATUS_REJECTED;
                     this._waitingForUpload = false;
                     this.WaitingForResponse = false;
                 }
@@ -860,16 +878,16 @@ namespace eVMSLibrary
                         }
                     }
                     this.Log(string.Format("Previously active transmission blocked message... RenleTro has been cleared. Reuploading file..."));
-                    this.Upload(fileName, filePath, recipient, subject);
+                    return this.Upload(fileName, filePath, recipient, subject);
                 }
                 else
                 {
-                    this.Log(string.Format("Upload Rejected and no files found ({0})", this._renleTro.getLastError()));
+                    this.Log(string.Format("Upload Rejected and no files found ({0})", this._renleTro?.getLastError()));
                 }
             }
             else if (this._responseStatus == BTCommandStatus.COMMAND_STATUS_REJECTED)
             {
-                this.Log(string.Format("Upload rejected {0}", this._renleTro.getLastError()), false);
+                this.Log(string.Format("Upload rejected {0}", this._renleTro?.getLastError()), false);
             }
 
             return null;
@@ -891,6 +909,7 @@ namespace eVMSLibrary
                 if (!this._renleTro.findAllFiles(directoryType))
                 {
                     this.Log(string.Format("FindAllFiles rejected {0}", this._renleTro.getLastError()));
+                    this._responseStatus = BTCommandStatus.COMMAND_STATUS_REJECTED;
                     this.WaitingForResponse = false;
                     this._waitingForFindAll = false;
                 }
@@ -906,7 +925,7 @@ namespace eVMSLibrary
                 return this._findAllStatus;
             }
 
-            this.Log("Find all files rejected " + this._renleTro.getLastError());
+            this.Log("Find all files rejected " + this._renleTro?.getLastError());
 
             return null;
         }
@@ -928,6 +947,7 @@ namespace eVMSLibrary
                 if (!this._renleTro.deleteFile(key, directoryType))
                 {
                     this.Log("DeleteFile rejected " + this._renleTro.getLastError(), false);
+                    this._responseStatus = BTCommandStatus.COMMAND_STATUS_REJECTED;
                     this.WaitingForResponse = false;
                     this._waitingForDelete = false;
                 }
@@ -943,7 +963,7 @@ namespace eVMSLibrary
                 return true;
             }
 
-            this.Log("Delete rejected " + this._renleTro.getLastError());
+            this.Log("Delete rejected " + this._renleTro?.getLastError());
 
             return false;
         }
@@ -1062,7 +1082,7 @@ namespace eVMSLibrary
                 }
             }
 
-            this.Log(string.Format("Error Sending File {0} from RenleTro to Satelite : {1}", fileName, this._renleTro.getLastError()), false);
+            this.Log(string.Format("Error Sending File {0} from RenleTro to Satelite : {1}", fileName, this._renleTro?.getLastError()), false);
             return 1;
         }
 
@@ -1082,6 +1102,7 @@ namespace eVMSLibrary
                 if (!this._renleTro.getCommunicationStatus(key, outbox))
                 {
                     this.Log("GetCommunicationStatus rejected " + this._renleTro.getLastError());
+                    this._responseStatus = BTCommandStatus.COMMAND_STATUS_REJECTED;
                     this.WaitingForResponse = false;
                     this._waitingForCommunicationStatus = false;
                 }
@@ -1096,7 +1117,7 @@ namespace eVMSLibrary
                 return this._communicationStatus;
             }
 
-            this.Log(string.Format("Get communication status rejected {0}", this._renleTro.getLastError()));
+            this.Log(string.Format("Get communication status rejected {0}", this._renleTro?.getLastError()));
 
             return null;
         }
@@ -1204,6 +1225,7 @@ namespace eVMSLibrary
                 if (!this._renleTro.downloadFile(key, fileName, filePath, directoryType, fileSize))
                 {
                     this.Log("DownloadFile rejected " + this._renleTro.getLastError(), false);
+                    this._responseStatus = BTCommandStatus.COMMAND_STATUS_REJECTED;
                     this.WaitingForResponse = false;
                     this._waitingForDownload = false;
                 }
@@ -1218,7 +1240,7 @@ namespace eVMSLibrary
                 this.Log("Download accepted");
                 return true;
             }
-            this.Log(string.Format("Download rejected {0}", this._renleTro.getLastError()));
+            this.Log(string.Format("Download rejected {0}", this._renleTro?.getLastError()));
             return false;
         }
 
@@ -1321,6 +1343,7 @@ namespace eVMSLibrary
                 if (!this._renleTro.clearMemory(directoryType))
                 {
                     this.Log("ClearMemory rejected " + this._renleTro.getLastError());
+                    this._responseStatus = BTCommandStatus.COMMAND_STATUS_REJECTED;
                     this.WaitingForResponse = false;
                     this._waitingForClearMemory = false;
                 }
@@ -1335,7 +1358,7 @@ namespace eVMSLibrary
                 return true;
             }
 
-            this.Log("Clear memory rejected " + this._renleTro.getLastError());
+            this.Log("Clear memory rejected " + this._renleTro?.getLastError());
 
             return false;
         }
@@ -1401,6 +1424,7 @@ namespace eVMSLibrary
                     this.WaitingForResponse = false;
                     this._waitingForInfStatus = false;
                     this.Log("Get communicationsignals rejected " + this._renleTro.getLastError(), false);
+                    this._tlinkTimeout = true;
                 }
             });
             while (this._waitingForInfStatus)
@@ -1413,7 +1437,7 @@ namespace eVMSLibrary
                 return true;
             }
 
-            this.Log("Get communicationsignals timeout " + this._renleTro.getLastError());
+            this.Log("Get communicationsignals timeout " + this._renleTro?.getLastError());
 
             return false;
         }
@@ -1441,6 +1465,7 @@ namespace eVMSLibrary
                     this._waitingForInfModem = false;
                     this.ResetSignalLevels();
                     this.Log("RefreshSignals rejected " + this._renleTro.getLastError(), false);
+                    this._tlinkTimeout = true;
                 }
             });
             while (this._waitingForInfModem)
@@ -1453,7 +1478,7 @@ namespace eVMSLibrary
                 return true;
             }
 
-            this.Log("RefreshSignals timeout " + this._renleTro.getLastError());
+            this.Log("RefreshSignals timeout " + this._renleTro?.getLastError());
 
             return false;
         }
@@ -1478,6 +1503,7 @@ namespace eVMSLibrary
                     this.WaitingForResponse = false;
                     this._waitingForFirmwareVersion = false;
                     this.Log("GetFirmwareVersion rejected " + this._renleTro.getLastError(), false);
+                    this._tlinkTimeout = true;
                 }
             });
             while (this._waitingForFirmwareVersion)
@@ -1489,7 +1515,7 @@ namespace eVMSLibrary
                 return this._frwVersion;
             }
 
-            this.Log("GetFirmwareVersion timeout " + this._renleTro.getLastError());
+            this.Log("GetFirmwareVersion timeout " + this._renleTro?.getLastError());
 
             return string.Empty;
         }
@@ -1540,6 +1566,7 @@ namespace eVMSLibrary
                     this._waitingForReset = false;
                     this.ClearStatus = "FRW_RESET failed";
                     this.Log("Reset rejected " + this._renleTro.getLastError(), false);
+                    this._tlinkTimeout = true;
                 }
             });
 
@@ -1553,7 +1580,7 @@ namespace eVMSLibrary
                 return true;
             }
 
-            this.Log("Reset rejected " + this._renleTro.getLastError());
+            this.Log("Reset rejected " + this._renleTro?.getLastError());
 
             return false;
         }
@@ -1589,6 +1616,7 @@ namespace eVMSLibrary
                     this.WaitingForResponse = false;
                     this.ClearStatus = "SET_PWD failed";
                     this.Log("SET PWD rejected " + this._renleTro.getLastError(), false);
+                    this._tlinkTimeout = true;
                 }
             });
             while (this._waitingForSetPwd)
@@ -1601,7 +1629,7 @@ namespace eVMSLibrary
                 return true;
             }
 
-            this.Log("SET PWD rejected " + this._renleTro.getLastError());
+            this.Log("SET PWD rejected " + this._renleTro?.getLastError());
 
             return false;
         }

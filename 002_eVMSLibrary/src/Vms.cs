@@ -28,8 +28,11 @@ namespace eVMSLibrary
 
         private void RenleTroConnection_NewLog(object sender, EventArgs e)
         {
-            _lastMessages.Append(RenleTroConnection.LastMessage);
-            _lastMessages.Append(Environment.NewLine);
+            lock (_lastMessages)
+            {
+                _lastMessages.Append(RenleTroConnection.LastMessage);
+                _lastMessages.Append(Environment.NewLine);
+            }
         }
 
         public int RefreshStatusInterval
@@ -140,8 +143,12 @@ namespace eVMSLibrary
         public string GetLastMessage()
         {
             // Reading drains the buffer, so each log line is returned to only one call.
-            var lastMessages = _lastMessages.ToString();
-            _lastMessages.Clear();
+            string lastMessages;
+            lock (_lastMessages)
+            {
+                lastMessages = _lastMessages.ToString();
+                _lastMessages.Clear();
+            }
             // Each log entry ends with a NewLine; only the final one is cut off, so "a\r\nb\r\n"
             // becomes "a\r\nb". Below one NewLine in length nothing was logged, and an empty
             // string is returned.

@@ -374,20 +374,20 @@ namespace eVMSLibrary
             {
                 try
                 {
-                    if (_UseCompression)
+                    // The key is cleared before the upload. GetUploadedKey returns 0 until the
+                    // file has been both uploaded and accepted for transmission.
+                    uploadedKey = 0;
+                    if (_UseCompression && fileName.ToUpper().Contains(".XML"))
                     {
                         // With compression on, the file name is upper-cased and ".XML" becomes
                         // ".DAT". For example, "report.xml" is sent as "REPORT.DAT". A name
-                        // without ".XML" is unchanged apart from case, so Compress would overwrite
+                        // without ".XML" is sent uncoded, since its coded copy would overwrite
                         // its own input.
                         WriteMessage(String.Format("Compressing file {0} to {1}", fileName, fileName.ToUpper().Replace(".XML", ".DAT")));
                         Compress(Path.Combine(filePath, fileName), Path.Combine(filePath, fileName.ToUpper().Replace(".XML", ".DAT")));
                         fileName = fileName.ToUpper().Replace(".XML", ".DAT");
                     }
 
-                    // The key is cleared before the upload. GetUploadedKey returns 0 until the
-                    // file has been both uploaded and accepted for transmission.
-                    uploadedKey = 0;
                     WriteMessage(String.Format("Sending File {0}\\{1} to {2} with Subject {3}", filePath, fileName, recipient, subject));
                     FindFileResponse file = BT_Upload(fileName, filePath, recipient, subject);
 
@@ -996,12 +996,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("BT_Clear Rejected ({0})", RenleTro.getLastError()));
+                    ACK_Clear = true;
                     return false;
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in BT_Clear: {0} {1}", e.Message, e.StackTrace));
+                ACK_Clear = true;
                 return false;
             }
         }
@@ -1055,12 +1057,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("BT_Reset Rejected ({0})", RenleTro.getLastError()));
+                    ACK_Reset = true;
                     return false;
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in BT_Reset: {0} {1}", e.Message, e.StackTrace));
+                ACK_Reset = true;
                 return false;
             }
 
@@ -1212,12 +1216,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("Find File Rejected ({0})", RenleTro.getLastError()));
+                    ACK_Find = true;
                     return (false);
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in Find File: {0} {1}", e.Message, e.StackTrace));
+                ACK_Find = true;
                 return (false);
             }
         }
@@ -1269,12 +1275,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("Find All Files Rejected ({0})", RenleTro.getLastError()));
+                    ACK_FindAll = true;
                     return (null);
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in Find All Files: {0} {1}", e.Message, e.StackTrace));
+                ACK_FindAll = true;
                 return (null);
             }
         }
@@ -1335,10 +1343,9 @@ namespace eVMSLibrary
                                 }
                             }
                             WriteMessage(String.Format("Previously active transmission blocked message... RenleTro has been cleared. Reuploading file..."));
-                            // The file is uploaded again once the blocking entries are gone. The
-                            // retried call reports its own result only through its log lines,
-                            // because this branch always returns null.
-                            BT_Upload(FileName, FilePath, Recipient, Subject);
+                            // The file is uploaded again once the blocking entries are gone, and
+                            // the retried call's result is returned.
+                            return (BT_Upload(FileName, FilePath, Recipient, Subject));
                         }
                         else
                         {
@@ -1356,12 +1363,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("Upload Rejected - No Upload({0})", RenleTro.getLastError()));
+                    ACK_Upload = true;
                     return (null);
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in Upload: {0} {1}", e.Message, e.StackTrace));
+                ACK_Upload = true;
                 return (null);
             }
         }
@@ -1414,12 +1423,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("Download Rejected ({0})", RenleTro.getLastError()));
+                    ACK_Download = true;
                     return (false);
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in Download: {0} {1}", e.Message, e.StackTrace));
+                ACK_Download = true;
                 return (false);
             }
         }
@@ -1469,12 +1480,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("Delete Rejected ({0})", RenleTro.getLastError()));
+                    ACK_Delete = true;
                     return (false);
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in Delete: {0} {1}", e.Message, e.StackTrace));
+                ACK_Delete = true;
                 return (false);
             }
         }
@@ -1525,12 +1538,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("SendFile Rejected ({0})", RenleTro.getLastError()));
+                    ACK_SendFile = true;
                     return (false);
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in SendFile: {0} {1}", e.Message, e.StackTrace));
+                ACK_SendFile = true;
                 return (false);
             }
         }
@@ -1579,12 +1594,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("Clear Memory Rejected ({0})", RenleTro.getLastError()));
+                    ACK_ClearMemory = true;
                     return (false);
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in Clear Memory: {0} {1}", e.Message, e.StackTrace));
+                ACK_ClearMemory = true;
                 return (false);
             }
         }
@@ -1632,12 +1649,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("Get Vessel Status Rejected ({0})", RenleTro.getLastError()));
+                    ACK_GetVesselStatus = true;
                     return (null);
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in Get Vessel Status: {0} {1}", e.Message, e.StackTrace));
+                ACK_GetVesselStatus = true;
                 return (null);
             }
         }
@@ -1683,12 +1702,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("Get RenleTro Status Rejected ({0})", RenleTro.getLastError()));
+                    ACK_GetTrakerStatus = true;
                     return (null);
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in Get RenleTro Status: {0} {1}", e.Message, e.StackTrace));
+                ACK_GetTrakerStatus = true;
                 return (null);
             }
         }
@@ -1739,12 +1760,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("Get Communication Status Rejected ({0})", RenleTro.getLastError()));
+                    ACK_GetCommunicationStatus = true;
                     return (null);
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in Get Communication Status: {0} {1}", e.Message, e.StackTrace));
+                ACK_GetCommunicationStatus = true;
                 return (null);
             }
         }
@@ -1820,12 +1843,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("Get communication signals Rejected ({0})", RenleTro.getLastError()));
+                    ACK_InfStatus = true;
                     return false;
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in get communication signals  : {0} {1}", e.Message, e.StackTrace));
+                ACK_InfStatus = true;
                 return false;
             }
         }
@@ -1875,12 +1900,14 @@ namespace eVMSLibrary
                 else
                 {
                     WriteMessage(String.Format("Refresh signals Rejected ({0})", RenleTro.getLastError()));
+                    ACK_InfModem = true;
                     return false;
                 }
             }
             catch (Exception e)
             {
                 WriteMessage(String.Format("Error in RefreshSignals: {0} {1}", e.Message, e.StackTrace));
+                ACK_InfModem = true;
                 return false;
             }
         }

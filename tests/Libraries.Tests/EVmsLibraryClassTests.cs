@@ -42,6 +42,9 @@ public class EVmsLibraryClassTests : IClassFixture<TerminalFixture>
         Assert.True( library.CloseCommunication() );
         Assert.Equal( string.Empty, library.GetCurrentPosition() );
         Assert.True( library.OpenCommunication( terminal.Port, 115200 ) );
+        // The request refused while closed leaves nothing pending that a status refresh waits on.
+        Assert.True( library.RefreshStatus() );
+        TerminalFixture.Until( () => !library.IsRefreshingStatus() );
         Assert.Equal( $"{57.1497}|{-2.0943}", library.GetCurrentPosition() );
     }
 

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using CompressionLibrary;
 using eVMSLibrary;
 using Xunit;
@@ -54,6 +56,25 @@ public class VmsTests : IClassFixture<TerminalFixture>, IDisposable
         Assert.True( vms.CloseCommunication() );
         Assert.Equal( string.Empty, vms.GetCurrentPosition() );
         open();
+
+        // Closing ends the request in flight and the queued one, so their callers return.
+        TerminalFixture.Until( () => !vms.IsRefreshingStatus() );
+        terminal.Terminal.stop();
+        try
+        {
+            Task<string> firmware = Task.Run( () => vms.GetFirmwareVersion() );
+            Assert.True( vms.RefreshStatus() );
+            Thread.Sleep( 500 );
+            vms.CloseCommunication();
+            Assert.True( firmware.Wait( 5000 ) );
+            Assert.Equal( string.Empty, firmware.Result );
+            TerminalFixture.Until( () => !vms.IsRefreshingStatus(), 5 );
+        }
+        finally
+        {
+            terminal.Terminal.start();
+        }
+        open();
     }
 
     [Fact]
@@ -68,7 +89,12 @@ public class VmsTests : IClassFixture<TerminalFixture>, IDisposable
         const string text = "<Trip><Vessel>Ocean Star</Vessel><Catch Species=\"COD\"><Weight>120</Weight></Catch></Trip>";
         vms.TxProtocol( 2 );
         vms.Compression( false );
-        send( "plain.xml", xmlFile( "plain.xml", text ) );
+        string folder = xmlFile( "plain.xml", text );
+        send( "plain.xml", folder );
+        // A file that can't be uploaded gives no key, not the one of the file before.
+        vms.SendFile( "missing.xml", folder, "authority@example.org", "report" );
+        TerminalFixture.Until( () => !vms.IsUploadingFile() );
+        Assert.Equal( 0UL, vms.GetUploadedKey() );
         TerminalFixture.Until( () => File.Exists( Path.Combine( terminal.Sent, "plain.xml.lzma" ) ) );
         Assert.Equal( text, Encoding.ASCII.GetString( CompressionUtil.DecompressLZMA( File.ReadAllBytes( Path.Combine( terminal.Sent, "plain.xml.lzma" ) ) ) ) );
 
@@ -78,10 +104,14 @@ public class VmsTests : IClassFixture<TerminalFixture>, IDisposable
         TerminalFixture.Until( () => File.Exists( sent ) );
         string dictionaryText = Encoding.ASCII.GetString( CompressionUtil.DecompressLZMA( File.ReadAllBytes( sent ) ) );
         Assert.DoesNotContain( "Vessel", dictionaryText );
+        // Nor does one that can't be coded.
+        vms.SendFile( "missing.xml", folder, "authority@example.org", "report" );
+        TerminalFixture.Until( () => !vms.IsUploadingFile() );
+        Assert.Equal( 0UL, vms.GetUploadedKey() );
 
         // Received back, the product's own expansion restores the original.
         File.Copy( sent, Path.Combine( terminal.Inbox, "CODED.DAT.lzma" ) );
-        string folder = Directory.CreateTempSubdirectory( "vms" ).FullName;
+        folder = Directory.CreateTempSubdirectory( "vms" ).FullName;
         Assert.Equal( Path.Combine( folder, "CODED.XML" ) + "|", vms.ReceiveFile( folder ) );
         Assert.Equal( text, File.ReadAllText( Path.Combine( folder, "CODED.XML" ) ) );
     }
@@ -192,6 +222,18 @@ public class VmsTests : IClassFixture<TerminalFixture>, IDisposable
     public void GetFirmwareVersion_gives_version_and_build_time()
     {
         Assert.Equal( "3.2.117 [01/05/2024 12:30:00]", vms.GetFirmwareVersion() );
+
+        // A request queued behind it goes out as soon as its answer comes, late here.
+        TerminalFixture.Until( () => !vms.IsRefreshingStatus() );
+        terminal.Terminal.stop();
+        Task firmware = Task.Run( () => vms.GetFirmwareVersion() );
+        Thread.Sleep( 500 );
+        Task<string> position = Task.Run( () => vms.GetCurrentPosition() );
+        Thread.Sleep( 500 );
+        terminal.Terminal.start();
+        firmware.Wait();
+        Assert.True( position.Wait( 5000 ) );
+        Assert.Equal( $"{57.1497}|{-2.0943}", position.Result );
     }
 
     [Fact]
