@@ -500,10 +500,7 @@ namespace eVMSLibrary
                 _renleTro.close();
                 _renleTro = null;
 
-                Action action;
-                while (_sendQueue.TryDequeue(out action))
-                {
-                }
+                _sendQueue.Clear();
                 _responseStatus = BTCommandStatus.COMMAND_STATUS_REJECTED;
                 _tlinkTimeout = true;
                 _waitingForVesselStatus = _waitingForSendFile = _waitingForUpload = _waitingForFindAll = _waitingForDelete = _waitingForCommunicationStatus = _waitingForDownload = false;
