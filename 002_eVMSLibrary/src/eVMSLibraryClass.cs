@@ -995,15 +995,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("BT_Clear Rejected ({0})", RenleTro.getLastError()));
                     ACK_Clear = true;
+                    WriteMessage(String.Format("BT_Clear Rejected ({0})", RenleTro.getLastError()));
                     return false;
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in BT_Clear: {0} {1}", e.Message, e.StackTrace));
                 ACK_Clear = true;
+                WriteMessage(String.Format("Error in BT_Clear: {0} {1}", e.Message, e.StackTrace));
                 return false;
             }
         }
@@ -1056,15 +1056,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("BT_Reset Rejected ({0})", RenleTro.getLastError()));
                     ACK_Reset = true;
+                    WriteMessage(String.Format("BT_Reset Rejected ({0})", RenleTro.getLastError()));
                     return false;
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in BT_Reset: {0} {1}", e.Message, e.StackTrace));
                 ACK_Reset = true;
+                WriteMessage(String.Format("Error in BT_Reset: {0} {1}", e.Message, e.StackTrace));
                 return false;
             }
 
@@ -1215,15 +1215,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("Find File Rejected ({0})", RenleTro.getLastError()));
                     ACK_Find = true;
+                    WriteMessage(String.Format("Find File Rejected ({0})", RenleTro.getLastError()));
                     return (false);
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in Find File: {0} {1}", e.Message, e.StackTrace));
                 ACK_Find = true;
+                WriteMessage(String.Format("Error in Find File: {0} {1}", e.Message, e.StackTrace));
                 return (false);
             }
         }
@@ -1274,15 +1274,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("Find All Files Rejected ({0})", RenleTro.getLastError()));
                     ACK_FindAll = true;
+                    WriteMessage(String.Format("Find All Files Rejected ({0})", RenleTro.getLastError()));
                     return (null);
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in Find All Files: {0} {1}", e.Message, e.StackTrace));
                 ACK_FindAll = true;
+                WriteMessage(String.Format("Error in Find All Files: {0} {1}", e.Message, e.StackTrace));
                 return (null);
             }
         }
@@ -1362,15 +1362,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("Upload Rejected - No Upload({0})", RenleTro.getLastError()));
                     ACK_Upload = true;
+                    WriteMessage(String.Format("Upload Rejected - No Upload({0})", RenleTro.getLastError()));
                     return (null);
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in Upload: {0} {1}", e.Message, e.StackTrace));
                 ACK_Upload = true;
+                WriteMessage(String.Format("Error in Upload: {0} {1}", e.Message, e.StackTrace));
                 return (null);
             }
         }
@@ -1422,15 +1422,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("Download Rejected ({0})", RenleTro.getLastError()));
                     ACK_Download = true;
+                    WriteMessage(String.Format("Download Rejected ({0})", RenleTro.getLastError()));
                     return (false);
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in Download: {0} {1}", e.Message, e.StackTrace));
                 ACK_Download = true;
+                WriteMessage(String.Format("Error in Download: {0} {1}", e.Message, e.StackTrace));
                 return (false);
             }
         }
@@ -1479,15 +1479,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("Delete Rejected ({0})", RenleTro.getLastError()));
                     ACK_Delete = true;
+                    WriteMessage(String.Format("Delete Rejected ({0})", RenleTro.getLastError()));
                     return (false);
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in Delete: {0} {1}", e.Message, e.StackTrace));
                 ACK_Delete = true;
+                WriteMessage(String.Format("Error in Delete: {0} {1}", e.Message, e.StackTrace));
                 return (false);
             }
         }
@@ -1537,15 +1537,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("SendFile Rejected ({0})", RenleTro.getLastError()));
                     ACK_SendFile = true;
+                    WriteMessage(String.Format("SendFile Rejected ({0})", RenleTro.getLastError()));
                     return (false);
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in SendFile: {0} {1}", e.Message, e.StackTrace));
                 ACK_SendFile = true;
+                WriteMessage(String.Format("Error in SendFile: {0} {1}", e.Message, e.StackTrace));
                 return (false);
             }
         }
@@ -1593,15 +1593,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("Clear Memory Rejected ({0})", RenleTro.getLastError()));
                     ACK_ClearMemory = true;
+                    WriteMessage(String.Format("Clear Memory Rejected ({0})", RenleTro.getLastError()));
                     return (false);
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in Clear Memory: {0} {1}", e.Message, e.StackTrace));
                 ACK_ClearMemory = true;
+                WriteMessage(String.Format("Error in Clear Memory: {0} {1}", e.Message, e.StackTrace));
                 return (false);
             }
         }
@@ -1648,15 +1648,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("Get Vessel Status Rejected ({0})", RenleTro.getLastError()));
                     ACK_GetVesselStatus = true;
+                    WriteMessage(String.Format("Get Vessel Status Rejected ({0})", RenleTro.getLastError()));
                     return (null);
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in Get Vessel Status: {0} {1}", e.Message, e.StackTrace));
                 ACK_GetVesselStatus = true;
+                WriteMessage(String.Format("Error in Get Vessel Status: {0} {1}", e.Message, e.StackTrace));
                 return (null);
             }
         }
@@ -1701,15 +1701,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("Get RenleTro Status Rejected ({0})", RenleTro.getLastError()));
                     ACK_GetTrakerStatus = true;
+                    WriteMessage(String.Format("Get RenleTro Status Rejected ({0})", RenleTro.getLastError()));
                     return (null);
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in Get RenleTro Status: {0} {1}", e.Message, e.StackTrace));
                 ACK_GetTrakerStatus = true;
+                WriteMessage(String.Format("Error in Get RenleTro Status: {0} {1}", e.Message, e.StackTrace));
                 return (null);
             }
         }
@@ -1759,15 +1759,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("Get Communication Status Rejected ({0})", RenleTro.getLastError()));
                     ACK_GetCommunicationStatus = true;
+                    WriteMessage(String.Format("Get Communication Status Rejected ({0})", RenleTro.getLastError()));
                     return (null);
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in Get Communication Status: {0} {1}", e.Message, e.StackTrace));
                 ACK_GetCommunicationStatus = true;
+                WriteMessage(String.Format("Error in Get Communication Status: {0} {1}", e.Message, e.StackTrace));
                 return (null);
             }
         }
@@ -1842,15 +1842,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("Get communication signals Rejected ({0})", RenleTro.getLastError()));
                     ACK_InfStatus = true;
+                    WriteMessage(String.Format("Get communication signals Rejected ({0})", RenleTro.getLastError()));
                     return false;
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in get communication signals  : {0} {1}", e.Message, e.StackTrace));
                 ACK_InfStatus = true;
+                WriteMessage(String.Format("Error in get communication signals  : {0} {1}", e.Message, e.StackTrace));
                 return false;
             }
         }
@@ -1899,15 +1899,15 @@ namespace eVMSLibrary
                 }
                 else
                 {
-                    WriteMessage(String.Format("Refresh signals Rejected ({0})", RenleTro.getLastError()));
                     ACK_InfModem = true;
+                    WriteMessage(String.Format("Refresh signals Rejected ({0})", RenleTro.getLastError()));
                     return false;
                 }
             }
             catch (Exception e)
             {
-                WriteMessage(String.Format("Error in RefreshSignals: {0} {1}", e.Message, e.StackTrace));
                 ACK_InfModem = true;
+                WriteMessage(String.Format("Error in RefreshSignals: {0} {1}", e.Message, e.StackTrace));
                 return false;
             }
         }

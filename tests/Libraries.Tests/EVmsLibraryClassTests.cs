@@ -137,5 +137,9 @@ public class EVmsLibraryClassTests : IClassFixture<TerminalFixture>
     {
         library.DeleteFile( 12345 );
         Assert.Equal( "Delete Rejected ()", library.GetLastMessage() );
+        // A refusal's reason stays the last line, after its flag is reset.
+        library.SendFile( "absent.xml", Path.GetTempPath(), "authority@example.org", "report" );
+        TerminalFixture.Until( () => !library.IsUploadingFile() );
+        Assert.Equal( "Upload Rejected - No Upload(File doesn't exists.)", library.GetLastMessage() );
     }
 }
