@@ -774,7 +774,7 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
 
                                     file.Position = 0;
                                     file.SetLength( 0 );
-                                    ((FileStream)file).Write( decomperssedFile, 0, decomperssedFile.Length );
+                                    file.Write( decomperssedFile, 0, decomperssedFile.Length );
                                 }
                                 file.Close();
                                 btCommand = BTCommand.None;

@@ -332,8 +332,8 @@ namespace eVMSLibrary
 
                 // The satellite level is byte 10 and the GSM level is byte 7. Indexes 6, 8 and 9
                 // are not read here.
-                SatelliteSignalLevel = (int)(byte)data[10];
-                GsmSignalLevel = (int)(byte)data[7];
+                SatelliteSignalLevel = (byte)data[10];
+                GsmSignalLevel = (byte)data[7];
 
                 // Byte 0 is a status bit field. Bit 7 (0x80) maps to BackupBattery and bit 4
                 // (0x10) maps to ExternalPower.
@@ -358,7 +358,7 @@ namespace eVMSLibrary
             try
             {
                 const string gsm = "GSM";
-                string gsmString = gprs ? "GPRS" : string.Format("{0}", gsm);
+                string gsmString = gprs ? "GPRS" : gsm;
                 switch (networkStatus)
                 {
                     case 0x00: return string.Format("{0} network not available", gsmString);
@@ -868,10 +868,9 @@ namespace eVMSLibrary
                 {
                     foreach (var outboxFile in outboxFiles)
                     {
-                        var keyDelete = outboxFile.key;
                         if (outboxFile.attrib == 2)
                         {
-                            Delete(keyDelete, DirectoryType.OUTBOX);
+                            Delete(outboxFile.key, DirectoryType.OUTBOX);
                         }
                     }
                     this.Log(string.Format("Previously active transmission blocked message... RenleTro has been cleared. Reuploading file..."));

@@ -818,8 +818,6 @@ namespace eVMSLibrary
         {
             try
             {
-                String Message = String.Empty;
-
                 WriteMessage(String.Format("Clearing All MailBoxes"));
 
                 DeleteAllFiles(DirectoryType.InBox);
@@ -1305,7 +1303,7 @@ namespace eVMSLibrary
                 STA_Upload = null;
                 while (IsWaitingForTLinkResponse()) Wait();
                 ACK_Upload = false;
-                if (RenleTro.compressAndUploadFile(FileName, FilePath, Recipient, Subject, (uint)1))
+                if (RenleTro.compressAndUploadFile(FileName, FilePath, Recipient, Subject, 1))
                 {
                     Stopwatch timer = new Stopwatch();
                     timer.Start();
@@ -2198,8 +2196,8 @@ namespace eVMSLibrary
                 GPRSNetworkStatus = ParseGSMNetworkStatus((Byte)data[5], true);
                 // The satellite level is read from index 10 and the GSM level from index 7. Each
                 // is a single byte, so the value returned to callers is in the range 0 to 255.
-                SatelliteSignalLevel = (Int32)(Byte)data[10];
-                GSMSignalLevel = (Int32)(Byte)data[7];
+                SatelliteSignalLevel = (Byte)data[10];
+                GSMSignalLevel = (Byte)data[7];
                 Byte status = (Byte)data[0];
                 // Bit 7 (mask 128, 0x80) of the status byte reports the backup battery. For
                 // example, a status of 0x90 sets both BackupBattery and ExternalPower, and a

@@ -50,7 +50,7 @@ namespace eXmlXsdLibrary
             }
             catch (Exception ex)
             {
-                this.LastError = string.Format("{0}", ex.Message);
+                this.LastError = ex.Message;
             }
             return lResult;
        }

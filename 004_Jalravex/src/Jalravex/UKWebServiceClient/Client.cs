@@ -142,8 +142,7 @@ namespace Jalravex.UKWebServiceClient
                 // before an empty string comes back.
                 if (responses.Count > 0)
                 {
-                    var response0 = responses[0];
-                    fileContent = response0.ResponseContent;
+                    fileContent = responses[0].ResponseContent;
                     responses.RemoveAt(0);
                 }
             }
