@@ -1082,7 +1082,7 @@ namespace eVMSLibrary
             return 1;
         }
 
-        private CommunicationStatus GetCommunicationStatus(ulong key, DirectoryType outbox)
+        private CommunicationStatus GetCommunicationStatus(ulong key, DirectoryType directoryType)
         {
             if (this._waitingForCommunicationStatus)
             {
@@ -1095,7 +1095,7 @@ namespace eVMSLibrary
             {
                 this.Log("-> GetCommunicationStatus");
 
-                if (!this._renleTro.getCommunicationStatus(key, outbox))
+                if (!this._renleTro.getCommunicationStatus(key, directoryType))
                 {
                     this.Log("GetCommunicationStatus rejected " + this._renleTro.getLastError());
                     this._responseStatus = BTCommandStatus.COMMAND_STATUS_REJECTED;

@@ -2006,10 +2006,10 @@ namespace eVMSLibrary
 
             // The output is written as ASCII. Any non-ASCII character in the source XML becomes
             // '?' and cannot be restored by Decompress.
-            byte[] bb = Encoding.ASCII.GetBytes(stringText);
+            byte[] bytes = Encoding.ASCII.GetBytes(stringText);
             using (FileStream fs = new FileStream(outFileName, FileMode.Create))
             {
-                fs.Write(bb, 0, bb.Length);
+                fs.Write(bytes, 0, bytes.Length);
             }
 
             return (File.Exists(outFileName));
@@ -2065,12 +2065,12 @@ namespace eVMSLibrary
             var dictionary = query.ToDictionary(n => n.Name.ToString(), n => n.Value);
 
             byte[] file;
-            using (FileStream sr = new FileStream(inFileName, FileMode.Open))
+            using (FileStream fs = new FileStream(inFileName, FileMode.Open))
             {
-                file = new byte[sr.Length];
+                file = new byte[fs.Length];
                 // A single Read call is assumed to fill the whole buffer, which is sized from the
                 // stream length.
-                sr.Read(file, 0, file.Length);
+                fs.Read(file, 0, file.Length);
             }
 
             if (file != null)
@@ -2175,13 +2175,12 @@ namespace eVMSLibrary
                 // cached values were not updated.
                 lastStatusUpdate = DateTime.Now;
                 object[] data = msg.getDataFromMessage();
-                UInt32 i;
-                i = (UInt32)data[3];
+                UInt32 seconds = (UInt32)data[3];
                 // The seconds count is taken from the GPS epoch of 6 January 1980 rather than the
                 // Unix epoch. For example, 1,000,000,000 seconds gives 14 September 2011 at
                 // 01:46:40. The value passes through Int32, so a count above Int32.MaxValue
                 // throws, and the catch below leaves every status field as it was before.
-                DateTime d = (new DateTime(1980, 1, 6)) + new TimeSpan(0, 0, (Int32)i);
+                DateTime fixTime = (new DateTime(1980, 1, 6)) + new TimeSpan(0, 0, (Int32)seconds);
                 double lon = (Int32)data[1];
                 double lat = (Int32)data[2];
 

@@ -132,10 +132,10 @@ namespace Jalravex.UKWebServiceClient
 
                 // Every response fetched is queued, but only one is returned per call; the rest
                 // wait for later calls, even if the service has nothing new.
-                var r = client.GetResponse(vesselCode);
-                if (r != null)
+                var received = client.GetResponse(vesselCode);
+                if (received != null)
                 {
-                    responses.AddRange(r);
+                    responses.AddRange(received);
                 }
 
                 // Oldest first: with three queued responses, three calls return them in order
