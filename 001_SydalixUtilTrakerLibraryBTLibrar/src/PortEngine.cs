@@ -627,9 +627,9 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
                         // Fields of the reply: U8 is the file key, S4 is a signed value, U2 is the
                         // maximum packet size. A zero key together with -1 means the device has no
                         // room for the file.
-                        object[] data = response.getDataFromMessage( "U8,S4,U2".Split( ',' ) );
+                        object[] fields = response.getDataFromMessage( "U8,S4,U2".Split( ',' ) );
 
-                        if( (UInt64)data[0] == 0 && (int)data[1] == -1 )
+                        if( (UInt64)fields[0] == 0 && (int)fields[1] == -1 )
                         {
                             finishCommandWithError( "Not enough memory space in RenleTro." );
                             return;
@@ -844,7 +844,7 @@ namespace Sydalix.Util.TrakerLibrary.BTLibrary
                 listFindAll.Add( findResponse );
                 // Asks for the entry after this one in the same directory. Inbox maps to 1 and
                 // anything else maps to 2. The chain goes on until the device answers with a NACK.
-                find( (short)( findResponse.index + 1 ), findResponse.directoryID == DirectoryType.Inbox ? (byte)1 : (byte)2 );
+                find( (short)( findResponse.index + 1 ), findResponse.directoryID == DirectoryType.Inbox ? (byte)DirectoryType.Inbox : (byte)DirectoryType.Outbox );
             }
         }
 
